@@ -838,7 +838,7 @@ internal sealed class AgentApplicationContext : ApplicationContext
     private AgentBinding? TryAddBindingViaPairing()
     {
         // 追加したログブックが属するサーバで参加申請する（＝ペアリング）。
-        using var form = new PairingForm(_config, addBinding: true);
+        using var form = new PairingForm(_config, addBindingMode: true);
         if (form.ShowDialog() != DialogResult.OK || form.AddedBinding is null)
         {
             return null;

@@ -1245,17 +1245,17 @@ internal sealed class HamlogCopyDataClient
         var fields = WaitForUserlistFields(hwnd)
             ?? throw new HamlogResponseNotReceivedException("HAMLOG input readback did not return a response.");
 
-        // These indices are payload order, which matches the readback here because
-        // TryReadInputFields drops its leading empty line. For example, 7 is rst_sent in
-        // PayloadFieldNames, not the code.
+        // These indices are command order (InputFieldCommandMap positions), which the readback
+        // uses once TryReadInputFields drops its leading empty line: 7 is the code, 9 the QSL
+        // field (not part of the userlist), 10 to 13 name, QTH and both remarks.
         var result = new HamlogUserlistLookupResult(
             Callsign: NormalizeReadbackValue(GetField(fields, PayloadIndexCall), "call").ToUpperInvariant(),
             Code: GetField(fields, 7).Trim(),
             Grid: GetField(fields, 8).Trim().ToUpperInvariant(),
-            Qsl: GetField(fields, 10).Trim(),
-            Name: GetField(fields, 11).Trim(),
-            Qth: GetField(fields, 12).Trim(),
-            Remarks1: GetField(fields, 13).Trim(),
+            Name: GetField(fields, 10).Trim(),
+            Qth: GetField(fields, 11).Trim(),
+            Remarks1: GetField(fields, 12).Trim(),
+            Remarks2: GetField(fields, 13).Trim(),
             HqslStatus: "",
             HamlogStatusText: "");
 
@@ -1269,7 +1269,6 @@ internal sealed class HamlogCopyDataClient
             HqslStatus = ParseHqslStatus(result.HamlogStatusText),
         };
 
-        // result.Remarks2 is never set above, so it does not affect this check.
         if (string.IsNullOrWhiteSpace(result.Code) &&
             string.IsNullOrWhiteSpace(result.Grid) &&
             string.IsNullOrWhiteSpace(result.Name) &&

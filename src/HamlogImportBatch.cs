@@ -87,3 +87,11 @@ internal sealed record HamlogDatabaseProbe(
         }
     }
 }
+
+/// <summary>The HamlogRecordChange.ChangeType values.</summary>
+internal static class HamlogChangeTypes
+{
+    public const string Added = "added";
+    public const string Updated = "updated";
+    public const string Deleted = "deleted";
+}

@@ -178,7 +178,7 @@ internal sealed class HqslFolderScanner
 
             // The sharing flags let hQSL keep writing, renaming or deleting the file while it is
             // hashed. The check after hashing catches such changes.
-            await using (FileStream stream = new(file.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (FileStream stream = new(file.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
                 byte[] hash = await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false);
                 sha256 = Convert.ToHexString(hash).ToLowerInvariant();

@@ -209,7 +209,7 @@ internal sealed class NativeHamlogCopyDataTransport : IHamlogCopyDataTransport
 
             var copyData = new CopyDataStruct
             {
-                DwData = commandAndFlags,
+                DwData = (IntPtr)commandAndFlags,
                 CbData = buffer?.Length ?? 0,
                 LpData = buffer is null ? IntPtr.Zero : ptr
             };
