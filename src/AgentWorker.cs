@@ -1,8 +1,17 @@
 // PLACEHOLDER (issue: HAMLOG .hdb sync and the worker loop). Compiles and lets the tray start.
 namespace DalriRix.Agent;
 
-internal sealed class AgentWorker : IDisposable
+internal sealed partial class AgentWorker : IDisposable
 {
+    private readonly AgentConfig _config;
+    private readonly LocalStateStore _stateStore;
+    private readonly ServerClient _serverClient;
+    private readonly AgentLogger _logger;
+    private readonly HamlogCopyDataClient _copyDataClient;
+    private readonly AgentBinding _binding;
+    private readonly SemaphoreSlim _hamlogMessageLock;
+    private readonly HamlogAutoStarter _autoStarter;
+
     public AgentWorker(
         AgentConfig config,
         HamlogSnapshotService snapshotService,
@@ -18,7 +27,18 @@ internal sealed class AgentWorker : IDisposable
         Action saveConfig,
         HqslFolderScanner folderScanner)
     {
+        _config = config;
+        _stateStore = stateStore;
+        _serverClient = serverClient;
+        _logger = logger;
+        _copyDataClient = copyDataClient;
+        _binding = binding;
+        _hamlogMessageLock = hamlogMessageLock;
+        _autoStarter = autoStarter;
     }
+
+    /// <summary>Raises StatusChanged (the tray shows it).</summary>
+    private void ReportStatus(AgentStatus status) => StatusChanged?.Invoke(this, status);
 
     public event EventHandler<AgentStatus>? StatusChanged;
 
