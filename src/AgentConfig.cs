@@ -111,15 +111,33 @@ internal sealed class AgentConfig
         return clone;
     }
 
-    /// <summary>Every saved value of source, the bindings as copies.</summary>
+    /// <summary>
+    /// Every saved value of source. The running workers hold this config's binding instances, so
+    /// a binding that is still there (the primary by position, the others by agent id and key
+    /// name) takes the new values in place; new ones are added as copies.
+    /// </summary>
     public void CopyEditableValuesFrom(AgentConfig source)
     {
         var copy = source.Clone();
+        var existing = Bindings.ToList();
         foreach (var property in typeof(AgentConfig).GetProperties())
         {
             if (property.CanWrite && property.GetCustomAttributes(typeof(JsonIgnoreAttribute), true).Length == 0)
             {
                 property.SetValue(this, property.GetValue(copy));
+            }
+        }
+
+        for (var index = 0; index < Bindings.Count; index++)
+        {
+            var updated = Bindings[index];
+            var kept = index == 0 && existing.Count > 0
+                ? existing[0]
+                : existing.Skip(1).FirstOrDefault(binding => binding.AgentId == updated.AgentId && binding.SigningKeyName == updated.SigningKeyName);
+            if (kept is not null)
+            {
+                kept.CopyEditableValuesFrom(updated);
+                Bindings[index] = kept;
             }
         }
     }

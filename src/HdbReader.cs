@@ -106,7 +106,7 @@ internal sealed class HdbReader
         return result;
     }
 
-    private HdbHeader ReadHeader(string path, FileShare share = FileShare.Read)
+    internal HdbHeader ReadHeader(string path, FileShare share = FileShare.Read)
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, share);
         // The 32-byte fixed header holds the record count at bytes 4-7, header length at 8-9 and
