@@ -537,6 +537,151 @@ internal sealed class HamlogCopyDataClient
         return new HamlogReadbackResult(false, mismatches.ToArray());
     }
 
+    /// <summary>
+    /// Enters one QSO (the 14 fields of a write job, in payload order) into HAMLOG's input window
+    /// and, when confirmSave is set, saves it and verifies the saved record.
+    /// </summary>
+    public HamlogWriteResult WriteQso(
+        HamlogCopyDataPayload payload,
+        bool confirmSave,
+        string expectedDatabasePath = "",
+        IReadOnlyDictionary<string, int>? fieldByteLengths = null)
+    {
+        var stages = new List<string>();
+
+        var hwnd = _transport.FindHamlogWindow();
+        if (hwnd == IntPtr.Zero)
+        {
+            return HamlogWriteResult.Deferred("Turbo HAMLOG is not running. The write job is deferred until HAMLOG is started.");
+        }
+
+        var saveSent = false;
+
+        string WithStages(string message) =>
+            stages.Count == 0 ? message : message + " Stages: " + string.Join(" | ", stages) + ".";
+
+        // Best-effort: leaves nothing half-entered in the input window that a later Save (by the
+        // operator or the next job) could store. A rejected clear is not an error of its own.
+        void ClearInput() => _transport.SendString(hwnd, CommandClearInput, "");
+
+        try
+        {
+            var fields = ExtractFieldValues(payload).Select(value => value ?? "").ToArray();
+            if (fields.Length != ModifyFieldCount)
+            {
+                return HamlogWriteResult.Failed($"HAMLOG write job requires 14 fields, but it has {fields.Length}.");
+            }
+
+            var normalized = NormalizeModifyTargetFields(fields);
+            if (normalized.Length > 0)
+            {
+                stages.Add("normalized fields: " + string.Join(", ", normalized));
+            }
+
+            // HAMLOG uses "yy/MM/dd" in its date fields, so the date is converted at the boundary.
+            fields[1] = FormatDateForHamlogInput(fields[1]);
+
+            var fieldError = ValidateRequiredFields(fields) ?? ValidateHamlogFieldsAreCp932(fields);
+            if (fieldError is not null)
+            {
+                return fieldError;
+            }
+
+            var trimmedFields = FitFieldsToByteLimits(fields, fieldByteLengths);
+            if (trimmedFields.Length > 0)
+            {
+                stages.Add("fitted to field byte limits: " + string.Join(", ", trimmedFields));
+            }
+
+            stages.Add("input validation ok");
+
+            // Entering fields while the operator edits a record there could cost them unsaved
+            // edits, so nothing is sent until the modify window is closed.
+            if (IsRecordModifyWindowOpen(hwnd))
+            {
+                return HamlogWriteResult.Deferred(WithStages("A HAMLOG record modify window is open. The write job is deferred until it is closed, so that unsaved edits in it are not lost."));
+            }
+
+            // Read before anything is entered: the count after Save is compared with it, and the
+            // path keeps a job for one logbook out of another logbook's database.
+            var databaseInfo = TryReadDatabaseInfo(hwnd);
+            if (databaseInfo is not null
+                && !string.IsNullOrWhiteSpace(expectedDatabasePath)
+                && databaseInfo.HdbPath.Length > 0
+                && !DatabasePathsMatch(databaseInfo.HdbPath, expectedDatabasePath))
+            {
+                return HamlogWriteResult.Deferred(WithStages(
+                    $"HAMLOG has a different database open than the write target. Open: '{databaseInfo.HdbPath}', expected: '{expectedDatabasePath}'. " +
+                    "The job is deferred until the target database is opened."));
+            }
+
+            stages.Add(databaseInfo is null ? "record count unavailable" : $"record count: {databaseInfo.RecordCount}");
+
+            // Clearing first keeps values left in the input window (a blank QSL is not sent at
+            // all) from being saved with this QSO.
+            SendRequired(hwnd, CommandClearInput, "");
+            SendInputFields(hwnd, fields);
+            stages.Add("fields sent");
+
+            var readback = TryValidateInputReadback(hwnd, fields);
+            if (readback.Skipped)
+            {
+                stages.Add("readback unavailable");
+            }
+            else
+            {
+                var mismatches = readback.Mismatches;
+                stages.Add(mismatches.Length == 0 ? "readback ok" : "readback mismatch: " + DescribeReadbackMismatches(mismatches));
+
+                // The QSL recovery runs first and refreshes the mismatches; whatever remains must
+                // be RST fields that a resend fixes.
+                if (!TryRecoverQslReadback(hwnd, fields, ref mismatches, stages)
+                    || (mismatches.Length > 0 && !TryRecoverRstReadback(hwnd, fields, mismatches, stages)))
+                {
+                    ClearInput();
+                    return HamlogWriteResult.Failed(WithStages("HAMLOG did not take the QSO fields as sent. The input was cleared and nothing was saved."));
+                }
+            }
+
+            if (!confirmSave)
+            {
+                return HamlogWriteResult.MessageSent(WithStages("The QSO was entered in HAMLOG's input window without saving; it waits for the operator to save it."));
+            }
+
+            // Save without HAMLOG's confirmation box, which would wait for someone to answer it.
+            SendCommandRequired(hwnd, CommandSave | ThwSaveBoxOff);
+            saveSent = true;
+            stages.Add("save sent");
+
+            var afterSave = WaitForRecordCountChange(hwnd, databaseInfo);
+            if (afterSave is null)
+            {
+                return HamlogWriteResult.Unknown(WithStages("Save was sent, but the HAMLOG record count did not change or could not be read. The save outcome is unknown."));
+            }
+
+            // The new record is the last one, so its number is the new count.
+            var verification = TryVerifyPersistentRecord(hwnd, afterSave.RecordCount, fields, out var detail);
+            if (verification == PersistentVerification.Verified)
+            {
+                return HamlogWriteResult.Succeeded(WithStages($"The QSO was saved in HAMLOG as record {afterSave.RecordCount} and verified: {detail}."));
+            }
+
+            return HamlogWriteResult.Unknown(WithStages($"The HAMLOG record count changed to {afterSave.RecordCount}, but the saved record could not be verified ({verification}: {detail})."));
+        }
+        catch (Exception ex) when (ex is HamlogResponseDecodeException or System.Text.EncoderFallbackException or InvalidOperationException or TimeoutException)
+        {
+            // Before Save nothing is stored, so the half-entered input is cleared and the job
+            // fails; after Save the error says nothing about whether HAMLOG stored the QSO.
+            if (saveSent)
+            {
+                return HamlogWriteResult.Unknown(WithStages("An error occurred after Save was sent, so the save outcome is unknown: " + ex.Message));
+            }
+
+            ClearInput();
+            return HamlogWriteResult.Failed(WithStages(ex.Message));
+        }
+    }
+
     public HamlogWriteResult ModifyRecord(
         HamlogModifyRequest request,
         Action? onBeforeConfirm = null,
