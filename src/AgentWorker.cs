@@ -260,6 +260,8 @@ internal sealed partial class AgentWorker : IDisposable
         {
             await ScanHamlogAsync(cancellationToken).ConfigureAwait(false);
             imported = await _wsjtImporter.ImportAsync(cancellationToken).ConfigureAwait(false);
+            // After the log import, so a QSO the log already holds goes up as confirmed.
+            await _stateStore.QueueUdpCandidatesAsync(_binding.AgentId, cancellationToken).ConfigureAwait(false);
             await _folderScanner.ScanAsync(cancellationToken).ConfigureAwait(false);
             await FlushOutboxAsync(cancellationToken).ConfigureAwait(false);
         }
