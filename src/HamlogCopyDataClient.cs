@@ -549,7 +549,17 @@ internal sealed class HamlogCopyDataClient
     {
         var stages = new List<string>();
 
-        var hwnd = _transport.FindHamlogWindow();
+        IntPtr hwnd;
+        try
+        {
+            hwnd = _transport.FindHamlogWindow();
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            // No Windows window manager here (user32 is missing), so no HAMLOG can be running.
+            hwnd = IntPtr.Zero;
+        }
+
         if (hwnd == IntPtr.Zero)
         {
             return HamlogWriteResult.Deferred("Turbo HAMLOG is not running. The write job is deferred until HAMLOG is started.");
