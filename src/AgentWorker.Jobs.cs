@@ -322,7 +322,7 @@ internal sealed partial class AgentWorker
 
         try
         {
-            return new HdbReader().ReadFieldByteLengths(_binding.HamlogHdbPath);
+            return _hdbReader.ReadFieldByteLengths(_binding.HamlogHdbPath);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {
