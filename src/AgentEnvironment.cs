@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
-
 namespace DalriRix.Agent;
 
 /// <summary>
@@ -24,7 +21,7 @@ internal static class AgentEnvironment
 
     /// <summary>Null unless isolated; then 8 hex digits derived from the store folder.</summary>
     public static string? IsolationSuffix => IsolatedStoreDirectory is { } folder
-        ? Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(folder.TrimEnd('\\', '/').ToLowerInvariant())))[..8]
+        ? AdifRecordParser.Sha256Hex(folder.TrimEnd('\\', '/').ToLowerInvariant())[..8]
         : null;
 
     public static string StoreDirectory => IsolatedStoreDirectory

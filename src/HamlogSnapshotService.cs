@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text;
 
 namespace DalriRix.Agent;
 
@@ -72,7 +71,7 @@ internal sealed class HamlogSnapshotService
         // The layout is the field list as declared in the header, so a HAMLOG version that adds or
         // widens a field gives another hash.
         var layout = string.Join(";", header.Fields.Select(field => $"{field.Name.ToUpperInvariant()}:{field.Length}"));
-        var layoutHash = Convert.ToHexStringLower(SHA256.HashData(Encoding.ASCII.GetBytes($"{header.RecordLength}|{layout}")));
+        var layoutHash = AdifRecordParser.Sha256Hex($"{header.RecordLength}|{layout}");
 
         return new HamlogSnapshot(
             SourcePath: source,
@@ -98,7 +97,7 @@ internal sealed class HamlogSnapshotService
         }
 
         var path = Path.GetFullPath(source).ToLowerInvariant();
-        return "hdb-" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(path)))[..16];
+        return "hdb-" + AdifRecordParser.Sha256Hex(path)[..16];
     }
 
     private static (long Length, DateTime LastWriteUtc) Observe(string path)

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -174,7 +175,7 @@ internal sealed class WsjtUdpListener : IDisposable
             return false;
         }
 
-        value = (uint)(data[offset] << 24 | data[offset + 1] << 16 | data[offset + 2] << 8 | data[offset + 3]);
+        value = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(offset, 4));
         offset += 4;
         return true;
     }
