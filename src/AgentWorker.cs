@@ -1,3 +1,4 @@
+using System.Runtime.ExceptionServices;
 using System.Text.Json;
 
 namespace DalriRix.Agent;
@@ -31,6 +32,7 @@ internal sealed partial class AgentWorker : IDisposable
     private readonly SemaphoreSlim _wake = new(0, 1);
     private readonly CancellationTokenSource _lifetime = new();
     private CancellationTokenSource _cycleCancellation = new();
+    private CancellationTokenSource _eventStreamReopen = new();
     private Task? _loop;
     private Task? _events;
     private volatile bool _stopRequested;
@@ -118,10 +120,14 @@ internal sealed partial class AgentWorker : IDisposable
         SignalScan();
     }
 
-    /// <summary>After re-pairing: a server-instance stop is lifted and a cycle runs at once.</summary>
+    /// <summary>
+    /// After re-pairing: a server-instance stop is lifted, the event stream, signed for the old
+    /// agent id, is reopened with the new one, and a cycle runs at once.
+    /// </summary>
     public void NotifyRepaired()
     {
         _instanceMismatch = null;
+        Interlocked.Exchange(ref _eventStreamReopen, new CancellationTokenSource()).Cancel();
         SignalScan();
     }
 
@@ -150,30 +156,34 @@ internal sealed partial class AgentWorker : IDisposable
         }
     }
 
-    /// <summary>Each job queued by the server wakes the loop; the stream is reopened after a break.</summary>
+    /// <summary>
+    /// Each job queued by the server wakes the loop; the stream is reopened after a break, and at
+    /// once after re-pairing.
+    /// </summary>
     private async Task ListenEventsAsync(CancellationToken cancellationToken)
     {
         while (!cancellationToken.IsCancellationRequested)
         {
-            if (_config.ServerEventsEnabled && IsPaired && _instanceMismatch is null)
-            {
-                try
-                {
-                    await _serverClient.ListenServerEventsAsync(_ => SignalScan(), cancellationToken).ConfigureAwait(false);
-                }
-                catch (Exception ex) when (ex is not OperationCanceledException)
-                {
-                    _logger.Detail($"Server event stream closed: {ex.Message}");
-                }
-            }
-
+            using var stream = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _eventStreamReopen.Token);
             try
             {
-                await Task.Delay(EventReconnectDelay, cancellationToken).ConfigureAwait(false);
+                if (_config.ServerEventsEnabled && IsPaired && _instanceMismatch is null)
+                {
+                    try
+                    {
+                        await _serverClient.ListenServerEventsAsync(_ => SignalScan(), stream.Token).ConfigureAwait(false);
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        _logger.Detail($"Server event stream closed: {ex.Message}");
+                    }
+                }
+
+                await Task.Delay(EventReconnectDelay, stream.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
-                return;
+                // Shutdown ends the loop; re-pairing (NotifyRepaired) reopens the stream at once.
             }
         }
     }
@@ -256,9 +266,20 @@ internal sealed partial class AgentWorker : IDisposable
         }
 
         var imported = AdifImportSummary.Empty;
+        ExceptionDispatchInfo? hamlogFailure = null;
         if (!_binding.IsLookupOnly)
         {
-            await ScanHamlogAsync(cancellationToken).ConfigureAwait(false);
+            try
+            {
+                await ScanHamlogAsync(cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                // A HAMLOG failure (missing file, held mass change, unreadable .hdb) holds back none
+                // of the other sources or the server jobs; it is raised after them for the status.
+                hamlogFailure = ExceptionDispatchInfo.Capture(ex);
+            }
+
             imported = await _wsjtImporter.ImportAsync(cancellationToken).ConfigureAwait(false);
             // After the log import, so a QSO the log already holds goes up as confirmed.
             await _stateStore.QueueUdpCandidatesAsync(_binding.AgentId, cancellationToken).ConfigureAwait(false);
@@ -268,6 +289,7 @@ internal sealed partial class AgentWorker : IDisposable
 
         // Server jobs (HAMLOG write/modify, userlist lookup, LoTW, hQSL images).
         await RunServerJobsAsync(cancellationToken).ConfigureAwait(false);
+        hamlogFailure?.Throw();
 
         return imported.Count > 0
             ? AgentStatus.AdifImported(AgentStatus.AdifImportedMessage(imported.Count, imported.SingleCallsign))

@@ -82,6 +82,7 @@ internal static class Program
             config.ServerBaseUrl = server;
             config.AgentId = result.AgentId;
             config.ServerInstanceId = result.ServerInstanceId;
+            config.PrimaryBinding.Role = result.Role;
             config.Save();
 
             MessageBox.Show(

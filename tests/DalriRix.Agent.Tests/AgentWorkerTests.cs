@@ -147,15 +147,42 @@ public sealed class AgentWorkerCycleTests : IDisposable
         Assert.Equal(1, _saves);
     }
 
+    [Fact]
+    public async Task AMissingHdbHoldsBackNeitherTheWsjtLogNorTheServerJobs()
+    {
+        // No Hamlog.hdb at the configured path.
+        _config.WsjtXLogPath = Path.Combine(_folder, "wsjtx_log.adi");
+        File.WriteAllText(_config.WsjtXLogPath, "<call:6>JA1AAA <qso_date:8>20240501 <time_on:6>120000 <band:3>20m <mode:3>FT8 <EOR>\n");
+        _server.LookupJob = """{"jobs":[{"jobId":"job-1","leaseToken":"lease-1","callsign":"JA1AAA"}]}""";
+
+        await _worker.RunOnceFromUiAsync();
+
+        Assert.Contains("/api/agent/wsjt/log-import", _server.Paths);
+        Assert.Contains("/api/agent/jobs/userlist-lookup/job-1/result", _server.Paths);
+        Assert.Equal("error", _statuses.Last().Kind);
+        Assert.Contains("Hamlog.hdb was not found", _statuses.Last().Message);
+    }
+
     private sealed class FakeServer : HttpMessageHandler
     {
         public List<string[]> HamlogChanges { get; } = new();
+        public List<string> Paths { get; } = new();
         public bool RefuseImports { get; set; }
+
+        /// <summary>The answer to the next userlist-lookup lease, given once.</summary>
+        public string? LookupJob { get; set; }
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var path = request.RequestUri!.AbsolutePath;
+            Paths.Add(path);
             var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync();
+            if (path == "/api/agent/jobs/userlist-lookup/lease" && LookupJob is { } job)
+            {
+                LookupJob = null;
+                return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(job) };
+            }
+
             if (path == "/api/agent/hamlog/import")
             {
                 using var document = System.Text.Json.JsonDocument.Parse(body);
