@@ -89,6 +89,27 @@ public sealed class UpdateTrustTests : IDisposable
         Assert.False(SignedVelopackSource.VerifyFileStillMatches(verified));
     }
 
+    [Fact]
+    public async Task APackageAlreadyOnDiskIsVerifiedOnlyAgainstThisChecksManifest()
+    {
+        PublishRelease();
+        var source = NewSource();
+        var onDisk = Path.Combine(_folder, "DalriRixAgent-2.0.0-full.nupkg");
+        File.WriteAllBytes(onDisk, Package);
+        Assert.False(source.TryGetVerifiedPackage(Path.GetFileName(onDisk), out _));
+
+        // A second check while the update is pending: Velopack finds the package in its folder and
+        // does not download it, so only the signed manifest of this check can vouch for it.
+        var asset = (await source.GetReleaseFeed(NullVelopackLogger.Instance, UpdateTrustConstants.AppId, "win")).Assets[0];
+        Assert.True(source.TryGetVerifiedPackage(asset.FileName, out var verified));
+        Assert.Equal(onDisk, verified!.LocalPath);
+
+        var altered = NewSource();
+        await altered.GetReleaseFeed(NullVelopackLogger.Instance, UpdateTrustConstants.AppId, "win");
+        File.WriteAllBytes(onDisk, Encoding.UTF8.GetBytes("full package byteZ"));
+        Assert.False(altered.TryGetVerifiedPackage(asset.FileName, out _));
+    }
+
     [Theory]
     [InlineData("appId", "OtherApp")]
     [InlineData("channel", "osx")]
@@ -199,7 +220,7 @@ public sealed class UpdateTrustTests : IDisposable
     private SignedVelopackSource NewSource()
     {
         var root = RootJson(1, ["r1"]);
-        return new SignedVelopackSource(FeedUrl, UpdateRootMetadata.Parse(root), root, new HttpClient(new FileHandler(_files)));
+        return new SignedVelopackSource(FeedUrl, UpdateRootMetadata.Parse(root), root, new HttpClient(new FileHandler(_files)), _folder);
     }
 
     private Task<RootAdvanceResult> AdvanceFrom(byte[] rootBytes) => UpdateRootUpdater.AdvanceAsync(
