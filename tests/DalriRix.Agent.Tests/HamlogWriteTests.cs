@@ -3,7 +3,8 @@ namespace DalriRix.Agent.Tests;
 /// <summary>
 /// Answers WM_COPYDATA commands as Turbo HAMLOG does: input commands 1-14 fill the input window
 /// (kept in command order), 16 clears it, 115 reads it back, 116 gives the record count, 18 saves
-/// the input as a new record and 119 reads a record by number.
+/// the input as a new record and 119 reads a record by number; 20 opens the modify window on a
+/// record and 21 enters a block of fields in it.
 /// </summary>
 internal sealed class FakeHamlog : IHamlogCopyDataTransport
 {
@@ -13,7 +14,19 @@ internal sealed class FakeHamlog : IHamlogCopyDataTransport
     public bool ModifyWindowOpen { get; set; }
     public string[] Input { get; private set; } = Blank();
     public List<string[]> Records { get; } = new();
-    public int MessagesReceived { get; private set; }
+    public int MessagesReceived => Log.Count;
+
+    /// <summary>What HAMLOG was told, in order: each command number, and the confirmation button
+    /// pressed by <see cref="FakeModifyWindow"/>.</summary>
+    public List<string> Log { get; } = new();
+
+    /// <summary>Userlist entries by call: code, grid, QSL, name, QTH, remarks 1 and 2, which HAMLOG
+    /// puts into command-order positions 7-13 when the call is entered with Enter.</summary>
+    public Dictionary<string, string[]> Userlist { get; } = new();
+
+    /// <summary>The open modify window's fields in command order (null when closed), and its record.</summary>
+    public string[]? ModifyFields { get; set; }
+    public int ModifyRecordNumber { get; private set; }
 
     /// <summary>Called after each input command with its command-order position, so a test can
     /// make HAMLOG change fields the way it does on its own.</summary>
@@ -27,11 +40,16 @@ internal sealed class FakeHamlog : IHamlogCopyDataTransport
 
     public nint SendString(nint hwnd, int commandAndFlags, string text)
     {
-        MessagesReceived++;
         var command = commandAndFlags & 0xFFFF;
+        Log.Add(command.ToString());
         if (command is >= 1 and <= 14)
         {
             Input[command - 1] = text;
+            if (command == 1 && (commandAndFlags & 0x10000) != 0 && Userlist.TryGetValue(text, out var entry))
+            {
+                entry.CopyTo(Input, 7);
+            }
+
             AfterInput?.Invoke(command - 1, Input);
         }
         else if (command == 16)
@@ -45,13 +63,24 @@ internal sealed class FakeHamlog : IHamlogCopyDataTransport
                 ? number + "\r\n" + string.Join("\r\n", Records[number - 1]) + "\r\n0"
                 : null;
         }
+        else if (command == 20)
+        {
+            ModifyRecordNumber = int.Parse(text);
+            ModifyFields = Records[ModifyRecordNumber - 1].ToArray();
+        }
+        else if (command == 21)
+        {
+            // The block is framed by empty lines. The call is left alone: a changed call is typed
+            // into its edit field directly.
+            Array.Copy(text.Split(["\r\n"], StringSplitOptions.None), 2, ModifyFields!, 1, 13);
+        }
 
         return 1;
     }
 
     public nint SendCommand(nint hwnd, int commandAndFlags)
     {
-        MessagesReceived++;
+        Log.Add((commandAndFlags & 0xFFFF).ToString());
         switch (commandAndFlags & 0xFFFF)
         {
             case 115:
@@ -76,6 +105,48 @@ internal sealed class FakeHamlog : IHamlogCopyDataTransport
     public IReadOnlyList<HamlogWindowText> GetVisibleChildTexts(nint hwnd) => ModifyWindowOpen
         ? [new("Save", 0, 0, 40, 20), new("&Save", 0, 100, 40, 120)]
         : [new("Save", 0, 0, 40, 20)];
+}
+
+/// <summary>
+/// HAMLOG's record modify window as the native automation sees it: Save raises the "データの修正"
+/// confirmation, which disables the window until answered, and Yes stores the window's fields.
+/// </summary>
+internal sealed class FakeModifyWindow(FakeHamlog hamlog) : IHamlogModifyWindowAutomation
+{
+    private bool _confirming;
+
+    public nint FindVisibleModifyWindow(nint mainHwnd) => hamlog.ModifyFields is null ? 0 : 2;
+
+    public IReadOnlyList<HamlogEditField> ReadEditFields(nint window) =>
+        hamlog.ModifyFields!.Select((text, i) => new HamlogEditField(10 + i, 0, 20 * i, text)).ToArray();
+
+    public bool SetEditText(HamlogEditField field, string text)
+    {
+        hamlog.ModifyFields![field.Hwnd - 10] = text;
+        return true;
+    }
+
+    public bool ClickSaveButton(nint modifyWindow) => _confirming = true;
+
+    public IReadOnlyList<HamlogDialogWindow> ListDialogs(nint mainHwnd) => _confirming
+        ? [new(3, "#32770", "データの修正", ["QSOデータを修正してよろしいですか？"], [6, 7, 2])]
+        : [];
+
+    public bool ClickDialogButton(nint dialog, int controlId)
+    {
+        hamlog.Log.Add(controlId switch { 6 => "Yes", 7 => "No", _ => "Cancel" });
+        if (controlId == 6)
+        {
+            hamlog.Records[hamlog.ModifyRecordNumber - 1] = hamlog.ModifyFields!.ToArray();
+        }
+
+        _confirming = false;
+        return true;
+    }
+
+    public bool IsWindowEnabled(nint window) => !_confirming;
+
+    public void CloseWindow(nint window) => hamlog.ModifyFields = null;
 }
 
 public sealed class HamlogWriteTests
@@ -179,5 +250,44 @@ public sealed class HamlogWriteTests
         Assert.Equal("failed", result.Status);
         Assert.Contains("mode", result.Message);
         Assert.Equal(0, hamlog.MessagesReceived);
+    }
+
+    [Fact]
+    public void ModifySendsTheChangedFieldsConfirmsAndReadsTheRecordBack()
+    {
+        var hamlog = new FakeHamlog();
+        hamlog.Records.Add(["JA1ABC", "26/03/01", "14:58J", "559", "579", "7.041", "CW", "100110", "PM95", "J", "Taro", "Tokyo", "rig", "[HTID:ABCDEF]"]);
+        var before = QsoLines.ToArray();
+        before[2] = "14:58J";
+        // Grid and name sit at different positions in payload and command order.
+        var after = before.ToArray();
+        after[4] = "PM96";
+        after[10] = "Jiro";
+
+        var result = new HamlogCopyDataClient(hamlog, new FakeModifyWindow(hamlog))
+            .ModifyRecord(new HamlogModifyRequest(1, before, after), expectedDatabasePath: @"C:\HAMLOG\Hamlog.hdb");
+
+        Assert.Equal("succeeded", result.Status);
+        Assert.Contains("verified by command 119", result.Message);
+        // Count, record, open the window, enter the fields, re-read, Yes, read back, count again.
+        Assert.Equal(["116", "119", "20", "21", "119", "Yes", "119", "116"], hamlog.Log);
+        Assert.Equal(
+            ["JA1ABC", "26/03/01", "14:58J", "559", "579", "7.041", "CW", "100110", "PM96", "J", "Jiro", "Tokyo", "rig", "[HTID:ABCDEF]"],
+            hamlog.Records.Single());
+        Assert.Null(hamlog.ModifyFields);
+    }
+
+    [Fact]
+    public void UserlistLookupPutsEachReadbackFieldInItsOwnResultField()
+    {
+        // Every value HAMLOG fills differs, and the rest of the input is blank, so a result field
+        // read from any other readback line comes out wrong.
+        var hamlog = new FakeHamlog();
+        hamlog.Userlist["JA1ABC"] = ["100110", "PM95", "J", "Taro", "Tokyo", "rig", "memo"];
+
+        var lookup = new HamlogCopyDataClient(hamlog).LookupUserlist("ja1abc");
+
+        Assert.Equal("ready", lookup.Status);
+        Assert.Equal(new HamlogUserlistLookupResult("JA1ABC", "100110", "PM95", "Taro", "Tokyo", "rig", "memo", "", ""), lookup.Result);
     }
 }
