@@ -272,8 +272,8 @@ internal sealed class AgentApplicationContext : ApplicationContext
             _updater.Dispose();
             // The shared hamlog lock is disposed only after every worker and the auto-starter that
             // wait on it have been disposed.
-            _hamlogMessageLock.Dispose();
             _autoStarter.Dispose();
+            _hamlogMessageLock.Dispose();
             _browserTunnel.Dispose();
             _copyDataResponseWindow.Dispose();
             _shutdownListenerWindow.Dispose();
@@ -444,6 +444,12 @@ internal sealed class AgentApplicationContext : ApplicationContext
         {
             // 各ログブックのジョブ実行中は止まらず完了を最大 GracefulStopTimeout 待つ。
             await Task.WhenAll(_runningBindings.Select(run => run.Worker.RequestGracefulStopAsync(GracefulStopTimeout)));
+        }
+        catch (Exception ex)
+        {
+            // A failed graceful stop does not block the exit; otherwise the exit flag stays set and
+            // the agent could never be quit.
+            _logger.Error("Graceful stop before exit failed; exiting anyway.", ex);
         }
         finally
         {

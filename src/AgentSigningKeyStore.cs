@@ -26,7 +26,9 @@ static class AgentSigningKeyStore
             return null;
         }
 
-        var ecdsaCng = new ECDsaCng(CngKey.Open(keyName));
+        // ECDsaCng takes its own handle to the key, so the opened one is disposed here.
+        using var key = CngKey.Open(keyName);
+        var ecdsaCng = new ECDsaCng(key);
         return new AgentRequestSigner(ecdsaCng, ownsKey: true);
     }
 
@@ -51,7 +53,7 @@ static class AgentSigningKeyStore
             ExportPolicy = CngExportPolicies.None
         };
 
-        var key = CngKey.Create(CngAlgorithm.ECDsaP256, keyName, parameters);
+        using var key = CngKey.Create(CngAlgorithm.ECDsaP256, keyName, parameters);
         var ecdsaCng = new ECDsaCng(key);
         return new AgentRequestSigner(ecdsaCng, ownsKey: true);
     }

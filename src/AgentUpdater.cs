@@ -394,6 +394,13 @@ internal sealed class AgentUpdater : IDisposable
             SetState(AgentUpdateState.Idle);
             return;
         }
+        catch
+        {
+            // An ordinary network or HTTP failure ends the check or download just the same; the
+            // caller logs it.
+            SetState(AgentUpdateState.Idle);
+            throw;
+        }
 
         if (signedSource is not null)
         {
@@ -495,7 +502,8 @@ internal sealed class AgentUpdater : IDisposable
         int myPid = Environment.ProcessId;
         // Matching by process name only narrows the candidates; the full executable path decides
         // whether a process is the same install.
-        foreach (System.Diagnostics.Process process in System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(exePath)))
+        System.Diagnostics.Process[] candidates = System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(exePath));
+        foreach (System.Diagnostics.Process process in candidates)
         {
             try
             {
@@ -510,6 +518,8 @@ internal sealed class AgentUpdater : IDisposable
                         exePath,
                         StringComparison.OrdinalIgnoreCase))
                 {
+                    // The loop ends here, so the candidates it has not reached are disposed too.
+                    Array.ForEach(candidates, static candidate => candidate.Dispose());
                     return true;
                 }
             }

@@ -126,14 +126,18 @@ internal sealed class HdbReader
         // A dBASE record begins with a one-byte deleted flag, followed by typed fields.
         var offset = 1;
         // Descriptors are 32 bytes each until the 0x0D terminator; a header that ends before one
-        // is found is rejected below.
+        // is found is rejected below. The terminator is a single byte, so it is read on its own
+        // first: a file with no records may end right after it.
         while (stream.Position < headerLength)
         {
-            var descriptor = ReadExactly(stream, 32, "field descriptor terminator was not found");
+            var descriptor = new byte[32];
+            descriptor[0] = ReadExactly(stream, 1, "field descriptor terminator was not found")[0];
             if (descriptor[0] == 0x0d)
             {
                 return new HdbHeader(recordCount, headerLength, recordLength, fields);
             }
+
+            ReadExactly(stream, 31, "field descriptor terminator was not found").CopyTo(descriptor, 1);
 
             // The name occupies up to 11 bytes, NUL-padded; a name filling all 11 bytes has no
             // terminator.

@@ -983,10 +983,12 @@ internal sealed class SettingsForm : Form
     private void BrowseHqslFolder(Button? trigger = null)
     {
         // 開始フォルダが決まらなければ、HqslFolderScanner.SuggestFolderの推測を使う。
+        // GetExistingDirectory never returns empty (it falls back to Documents), so the box itself
+        // is checked.
         var initial = GetExistingDirectory(_hqslFolderPathTextBox.Text);
-        if (string.IsNullOrEmpty(initial))
+        if (!Directory.Exists(_hqslFolderPathTextBox.Text) && HqslFolderScanner.SuggestFolder(_config, File.Exists) is { Length: > 0 } suggested)
         {
-            initial = HqslFolderScanner.SuggestFolder(_config, File.Exists);
+            initial = suggested;
         }
         BrowseInto(_hqslFolderPathTextBox, trigger, () =>
         {

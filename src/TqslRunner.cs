@@ -25,42 +25,57 @@ internal sealed class TqslRunner
 
         var tempDirectory = Path.Combine(_config.ConfigDirectory, "tqsl");
         Directory.CreateDirectory(tempDirectory);
-        // The name has one-second resolution, so two uploads in the same second write to the same
-        // file.
-        var adifPath = Path.Combine(tempDirectory, $"lotw-{DateTimeOffset.UtcNow:yyyyMMddHHmmss}.adi");
+        // The time has one-second resolution, so a unique part keeps two uploads in the same second
+        // (two logbooks' workers) from writing to the same file.
+        var adifPath = Path.Combine(tempDirectory, $"lotw-{DateTimeOffset.UtcNow:yyyyMMddHHmmss}-{Guid.NewGuid():N}.adi");
         await File.WriteAllTextAsync(adifPath, adifText, cancellationToken).ConfigureAwait(false);
 
-        var startInfo = new ProcessStartInfo
+        try
         {
-            FileName = _config.TqslPath,
-            UseShellExecute = false,
-            RedirectStandardError = true,
-            RedirectStandardOutput = true,
-            CreateNoWindow = true
-        };
-        startInfo.ArgumentList.Add("-d");
-        startInfo.ArgumentList.Add("-u");
-        startInfo.ArgumentList.Add("-a");
-        startInfo.ArgumentList.Add("compliant");
-        startInfo.ArgumentList.Add("-f");
-        startInfo.ArgumentList.Add("update");
-        startInfo.ArgumentList.Add("-x");
-        startInfo.ArgumentList.Add("-l");
-        startInfo.ArgumentList.Add(stationLocation);
-        // The file path goes last, after every option; ArgumentList quotes each entry, so spaces
-        // in the location or path survive.
-        startInfo.ArgumentList.Add(adifPath);
+            var startInfo = new ProcessStartInfo
+            {
+                FileName = _config.TqslPath,
+                UseShellExecute = false,
+                RedirectStandardError = true,
+                RedirectStandardOutput = true,
+                CreateNoWindow = true
+            };
+            startInfo.ArgumentList.Add("-d");
+            startInfo.ArgumentList.Add("-u");
+            startInfo.ArgumentList.Add("-a");
+            startInfo.ArgumentList.Add("compliant");
+            startInfo.ArgumentList.Add("-f");
+            startInfo.ArgumentList.Add("update");
+            startInfo.ArgumentList.Add("-x");
+            startInfo.ArgumentList.Add("-l");
+            startInfo.ArgumentList.Add(stationLocation);
+            // The file path goes last, after every option; ArgumentList quotes each entry, so spaces
+            // in the location or path survive.
+            startInfo.ArgumentList.Add(adifPath);
 
-        using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Failed to start TQSL.");
-        // Both streams are read before waiting for exit, so a full output pipe cannot stall the
-        // child process.
-        var stdoutTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
-        var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
+            using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Failed to start TQSL.");
+            // Both streams are read before waiting for exit, so a full output pipe cannot stall the
+            // child process.
+            var stdoutTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
+            var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
 
-        // Cancelling stops the wait but does not kill the process.
-        await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
-        var stdout = await stdoutTask.ConfigureAwait(false);
-        var stderr = await stderrTask.ConfigureAwait(false);
-        return TqslRunResult.FromExitCode(process.ExitCode, stdout, stderr);
+            // Cancelling stops the wait but does not kill the process.
+            await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+            var stdout = await stdoutTask.ConfigureAwait(false);
+            var stderr = await stderrTask.ConfigureAwait(false);
+            return TqslRunResult.FromExitCode(process.ExitCode, stdout, stderr);
+        }
+        finally
+        {
+            // TQSL has read the file by the time it exits; one still running after a cancelled wait
+            // may hold it open, and then the file stays.
+            try
+            {
+                File.Delete(adifPath);
+            }
+            catch (IOException)
+            {
+            }
+        }
     }
 }

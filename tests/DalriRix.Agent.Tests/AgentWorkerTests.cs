@@ -148,6 +148,17 @@ public sealed class AgentWorkerCycleTests : IDisposable
     }
 
     [Fact]
+    public async Task AnHdbWithNoRecordsYetSyncsAsEmpty()
+    {
+        // A new logbook's file ends right after the one-byte header terminator.
+        WriteHdb();
+        await _worker.RunOnceFromUiAsync();
+
+        Assert.Empty(_server.HamlogChanges);
+        Assert.Equal("idle", _statuses.Last().Kind);
+    }
+
+    [Fact]
     public async Task AMissingHdbHoldsBackNeitherTheWsjtLogNorTheServerJobs()
     {
         // No Hamlog.hdb at the configured path.
