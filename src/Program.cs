@@ -1,136 +1,180 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO.Compression;
-using System.Linq;
-using System.Net.Http.Headers;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Windows.Forms;
+using System.Text;
+using Velopack;
 
 namespace DalriRix.Agent;
 
-internal sealed class AgentBinding
+internal static class Program
 {
-    public const string DefaultCredentialTarget = "dalririx/windows-agent-token";
-
-    public string DisplayName { get; set; } = "";
-    public string HamlogHdbPath { get; set; } = "";
-    public string AgentId { get; set; } = "";
-    public string CredentialTarget { get; set; } = "dalririx/windows-agent-token";
-    public string SigningKeyName { get; set; } = "";
-    public bool Enabled { get; set; } = true;
-    /// <summary>full | lookup-only</summary>
-    public string Role { get; set; } = "full";
-    public string LocalDatabaseId { get; set; } = "";
-    [JsonIgnore]
-    public bool IsLookupOnly => string.Equals(Role, "lookup-only", StringComparison.OrdinalIgnoreCase);
-    /// <summary>One-shot large full-table sync consent.</summary>
-    public bool ApproveNextHdbMassChange { get; set; }
-    public string WsjtXLogPath { get; set; } = "";
-    public string JtAlertAdifLogPath { get; set; } = "";
-    public bool WsjtXUdpEnabled { get; set; }
-    public string WsjtXUdpBindAddress { get; set; } = "127.0.0.1";
-    public int WsjtXUdpPort { get; set; } = 2237;
-    public bool HqslFolderScanEnabled { get; set; }
-    public string HqslFolderPath { get; set; } = "";
-    public bool HqslImageServeEnabled { get; set; }
-    public List<string> HqslImageSearchPaths { get; set; } = new();
-
-    /// <summary>既定値を補い、役割が lookup-only なら取込系の設定を空にする。</summary>
-    public void Normalize()
+    [STAThread]
+    private static int Main(string[] args)
     {
-        // A blank or whitespace bind address falls back to loopback; otherwise surrounding spaces
-        // are trimmed.
-        WsjtXUdpBindAddress = string.IsNullOrWhiteSpace(WsjtXUdpBindAddress) ? "127.0.0.1" : WsjtXUdpBindAddress.Trim();
-        // Out-of-range ports are pulled to the nearest bound, for example 0 becomes 1 and 70000
-        // becomes 65535.
-        WsjtXUdpPort = Math.Clamp(WsjtXUdpPort, 1, 65535);
-        if (string.IsNullOrWhiteSpace(CredentialTarget)) CredentialTarget = DefaultCredentialTarget;
-        // Any role other than "lookup-only" in any letter case is stored as "full", and
-        // "lookup-only" is rewritten to lowercase, so Role only ever holds these two values after
-        // normalization.
-        Role = IsLookupOnly ? "lookup-only" : "full";
-        // Runs after Role is canonicalized, so a mixed-case "Lookup-Only" still clears every
-        // import and image option below.
-        if (IsLookupOnly)
+        // Velopack のフック処理を、他のどの処理より前に最優先で実行する。
+        // フック用の引数付きで起動された場合はここで処理が終わり、
+        // ペアリング・単一起動などの本処理には進まない。
+        //   初回起動時          : 設定に従って自動起動を登録。
+        //   アンインストール前 : 自動起動を解除。
+        VelopackApp.Build()
+            .SetAutoApplyOnStartup(false)
+            .OnFirstRun(_ => StartupRegistration.Apply(AgentConfig.LoadOrCreateDefault().LaunchAtLoginEnabled))
+            .OnBeforeUninstallFastCallback(_ => StartupRegistration.Disable())
+            .Run();
+
+        // Registering the code-pages provider lets the non-Unicode legacy encodings be looked up
+        // by code page later; .NET only has the Unicode set built in.
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        ApplicationConfiguration.Initialize();
+
+        // The pair and resend-hamlog verbs are checked before the single-instance guard, so
+        // pairing still works while the tray agent is running.
+        if (args.Length != 0 && string.Equals(args[0], "pair", StringComparison.OrdinalIgnoreCase))
         {
-            // lookup-only は取込・可視化系を持たない。
-            HamlogHdbPath = "";
-            WsjtXLogPath = "";
-            JtAlertAdifLogPath = "";
-            WsjtXUdpEnabled = false;
-            HqslFolderScanEnabled = false;
-            HqslFolderPath = "";
-            HqslImageServeEnabled = false;
-            // A fresh empty list replaces the old one, so any other holder of the previous list
-            // keeps its contents.
-            HqslImageSearchPaths = new List<string>();
+            return RunPairing(args);
+        }
+
+        if (args.Length != 0 && string.Equals(args[0], "resend-hamlog", StringComparison.OrdinalIgnoreCase))
+        {
+            return RunResendHamlog();
+        }
+
+        // The guard is held for the whole message loop by the using declaration; a second launch
+        // gets null and exits with 1.
+        using var singleInstance = SingleInstanceGuard.TryAcquire();
+        if (singleInstance is null)
+        {
+            MessageBox.Show(
+                "DalriRix エージェントは既に起動しています。",
+                "DalriRix",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Information);
+            return 1;
+        }
+
+        Application.Run(new AgentApplicationContext());
+        return 0;
+    }
+
+    private static int RunPairing(string[] args)
+    {
+        var server = GetOption(args, "--server");
+        var code = GetOption(args, "--code");
+        var name = GetOption(args, "--name") ?? Environment.MachineName;
+
+        var config = AgentConfig.LoadOrCreateDefault();
+        // A missing --server falls back to the saved URL, so re-pairing against the same server
+        // needs only --code.
+        server ??= config.ServerBaseUrl;
+
+        try
+        {
+            if (string.IsNullOrWhiteSpace(server) || string.IsNullOrWhiteSpace(code))
+            {
+                throw new InvalidOperationException(
+                    "使い方: dalririx-agent.exe pair --server <URL> --code <ペアリングコード> [--name <表示名>]");
+            }
+
+            // The signing key is opened or created before pairing, and the same key signs later
+            // requests, as the success message states.
+            using var signer = AgentSigningKeyStore.OpenOrCreate();
+            var client = new AgentPairingClient();
+            var result = client.PairAsync(server, code, name, signer, CancellationToken.None).GetAwaiter().GetResult();
+            // Config is written only after PairAsync succeeds; on any exception the saved server,
+            // agent id and instance id stay unchanged.
+            config.ServerBaseUrl = server;
+            config.AgentId = result.AgentId;
+            config.ServerInstanceId = result.ServerInstanceId;
+            config.PrimaryBinding.Role = result.Role;
+            config.Save();
+
+            MessageBox.Show(
+                $"ペアリングが完了しました。\nagentId: {result.AgentId}\nserver: {server}\n以後の要求はこの端末の署名鍵で認証されます。",
+                "DalriRix ペアリング",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Information);
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(
+                $"ペアリングに失敗しました。\n{ex.Message}",
+                "DalriRix ペアリング",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Error);
+            return 1;
         }
     }
 
-    /// <summary>署名・送信 API で使う鍵名（未設定は既定）。</summary>
-    public string ResolveSigningKeyName()
+    private static int RunResendHamlog()
     {
-        // Returns the trimmed name, so " main " resolves to "main"; a blank name uses the store
-        // default.
-        if (!string.IsNullOrWhiteSpace(SigningKeyName)) return SigningKeyName.Trim();
-        return AgentSigningKeyStore.DefaultKeyName;
+        // This verb needs the guard too, so the baseline is never cleared while a running agent is
+        // using the state database.
+        using var singleInstance = SingleInstanceGuard.TryAcquire();
+        if (singleInstance is null)
+        {
+            MessageBox.Show(
+                "DalriRix エージェントが起動中です。トレイアイコンから終了してから再実行してください。",
+                "DalriRix HAMLOG再送",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Warning);
+            return 1;
+        }
+
+        try
+        {
+            var config = AgentConfig.LoadOrCreateDefault();
+            var primary = config.PrimaryBinding;
+            var cleared = 0;
+            var stores = 0;
+            // Several bindings can resolve to the same state file; the case-insensitive set clears
+            // each path once, so the counts are not doubled.
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var binding in config.Bindings)
+            {
+                var isPrimary = ReferenceEquals(binding, primary);
+                var statePath = BindingRuntimePaths.StateDatabasePath(config, binding, isPrimary);
+                // A binding with no state file yet has no baseline to clear and is skipped without
+                // being counted.
+                if (!seen.Add(statePath) || !File.Exists(statePath))
+                {
+                    continue;
+                }
+
+                var store = new LocalStateStore(statePath);
+                cleared += store.ClearHamlogBaselineAsync(CancellationToken.None).GetAwaiter().GetResult();
+                stores++;
+            }
+
+            MessageBox.Show(
+                $"HAMLOG差分基準をクリアしました（{stores}ストア・{cleared}件）。\n" +
+                "エージェントを起動すると次回スキャンで全レコードが再送され、" +
+                "サーバ側の自己修復で読み取りの訂正（コール表記・QSL欄の位置）が反映されます。",
+                "DalriRix HAMLOG再送",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Information);
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(
+                $"HAMLOG再送の準備に失敗しました。\n{ex.Message}",
+                "DalriRix HAMLOG再送",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Error);
+            return 1;
+        }
     }
 
-    /// <summary>
-    /// The search path list is copied into a new list, so editing the clone's paths leaves this
-    /// instance's list unchanged; a null list becomes empty.
-    /// </summary>
-    public AgentBinding Clone() => new()
+    private static string? GetOption(string[] args, string optionName)
     {
-        DisplayName = DisplayName,
-        HamlogHdbPath = HamlogHdbPath,
-        AgentId = AgentId,
-        CredentialTarget = CredentialTarget,
-        SigningKeyName = SigningKeyName,
-        Enabled = Enabled,
-        Role = Role,
-        LocalDatabaseId = LocalDatabaseId,
-        ApproveNextHdbMassChange = ApproveNextHdbMassChange,
-        WsjtXLogPath = WsjtXLogPath,
-        JtAlertAdifLogPath = JtAlertAdifLogPath,
-        WsjtXUdpEnabled = WsjtXUdpEnabled,
-        WsjtXUdpBindAddress = WsjtXUdpBindAddress,
-        WsjtXUdpPort = WsjtXUdpPort,
-        HqslFolderScanEnabled = HqslFolderScanEnabled,
-        HqslFolderPath = HqslFolderPath,
-        HqslImageServeEnabled = HqslImageServeEnabled,
-        HqslImageSearchPaths = (HqslImageSearchPaths ?? new List<string>()).ToList(),
-    };
+        // The loop stops before the last argument, so an option given as the final argument with
+        // no value yields null.
+        for (var i = 0; i < args.Length - 1; i++)
+        {
+            if (string.Equals(args[i], optionName, StringComparison.OrdinalIgnoreCase))
+            {
+                return args[i + 1];
+            }
+        }
 
-    /// <summary>
-    /// source の全設定値をこのインスタンスへ写す（検索パス一覧は複製する）。
-    /// </summary>
-    public void CopyEditableValuesFrom(AgentBinding source)
-    {
-        // Copies every property, including the one-shot mass-change approval, without normalizing,
-        // so callers should call Normalize afterwards if they need the role rules applied.
-        DisplayName = source.DisplayName;
-        HamlogHdbPath = source.HamlogHdbPath;
-        AgentId = source.AgentId;
-        CredentialTarget = source.CredentialTarget;
-        SigningKeyName = source.SigningKeyName;
-        Enabled = source.Enabled;
-        Role = source.Role;
-        LocalDatabaseId = source.LocalDatabaseId;
-        ApproveNextHdbMassChange = source.ApproveNextHdbMassChange;
-        WsjtXLogPath = source.WsjtXLogPath;
-        JtAlertAdifLogPath = source.JtAlertAdifLogPath;
-        WsjtXUdpEnabled = source.WsjtXUdpEnabled;
-        WsjtXUdpBindAddress = source.WsjtXUdpBindAddress;
-        WsjtXUdpPort = source.WsjtXUdpPort;
-        HqslFolderScanEnabled = source.HqslFolderScanEnabled;
-        HqslFolderPath = source.HqslFolderPath;
-        HqslImageServeEnabled = source.HqslImageServeEnabled;
-        // The list is copied rather than shared, and a null source list becomes empty.
-        HqslImageSearchPaths = (source.HqslImageSearchPaths ?? new List<string>()).ToList();
+        return null;
     }
 }
