@@ -19,14 +19,14 @@ internal sealed class AgentBinding
     public string DisplayName { get; set; } = "";
     public string HamlogHdbPath { get; set; } = "";
     public string AgentId { get; set; } = "";
-    public string CredentialTarget { get; set; } = "dalririx/windows-agent-token";
+    public string CredentialTarget { get; set; } = DefaultCredentialTarget;
     public string SigningKeyName { get; set; } = "";
     public bool Enabled { get; set; } = true;
     /// <summary>full | lookup-only</summary>
-    public string Role { get; set; } = "full";
+    public string Role { get; set; } = AgentRoles.Full;
     public string LocalDatabaseId { get; set; } = "";
     [JsonIgnore]
-    public bool IsLookupOnly => string.Equals(Role, "lookup-only", StringComparison.OrdinalIgnoreCase);
+    public bool IsLookupOnly => string.Equals(Role, AgentRoles.LookupOnly, StringComparison.OrdinalIgnoreCase);
     /// <summary>One-shot large full-table sync consent.</summary>
     public bool ApproveNextHdbMassChange { get; set; }
     public string WsjtXLogPath { get; set; } = "";
@@ -52,7 +52,7 @@ internal sealed class AgentBinding
         // Any role other than "lookup-only" in any letter case is stored as "full", and
         // "lookup-only" is rewritten to lowercase, so Role only ever holds these two values after
         // normalization.
-        Role = IsLookupOnly ? "lookup-only" : "full";
+        Role = IsLookupOnly ? AgentRoles.LookupOnly : AgentRoles.Full;
         // Runs after Role is canonicalized, so a mixed-case "Lookup-Only" still clears every
         // import and image option below.
         if (IsLookupOnly)

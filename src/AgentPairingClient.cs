@@ -40,7 +40,7 @@ sealed class AgentPairingClient
         {
             pairingCode = pairingCode.Trim(),
             publicKeyPem = signer.PublicKeyPem,
-            signingAlgorithm = "ecdsa-p256",
+            signingAlgorithm = AgentRequestSigner.SigningAlgorithm,
             displayName = (displayName ?? "").Trim()
         });
 
@@ -72,7 +72,7 @@ sealed class AgentPairingClient
         var role = root.TryGetProperty("role", out var roleEl) ? (roleEl.GetString() ?? "") : "";
         // A missing, null or blank role falls back to "full"; any role is returned trimmed and
         // lower-cased.
-        if (string.IsNullOrWhiteSpace(role)) role = "full";
+        if (string.IsNullOrWhiteSpace(role)) role = AgentRoles.Full;
 
         if (string.IsNullOrWhiteSpace(agentId))
         {

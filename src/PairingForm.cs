@@ -454,7 +454,7 @@ internal sealed class PairingForm : Form
             }
 
             // 役割の食い違いは使う前に検知する
-            var pairedLookupOnly = string.Equals(Result.Role, "lookup-only", StringComparison.OrdinalIgnoreCase);
+            var pairedLookupOnly = string.Equals(Result.Role, AgentRoles.LookupOnly, StringComparison.OrdinalIgnoreCase);
             // The role comes from the server and can disagree with the checkbox. The result is
             // dropped before anything uses it, and in add mode the new key is deleted, so a
             // mismatched binding is never returned. The button is re-enabled here because this
