@@ -276,8 +276,7 @@ internal sealed class AgentUpdater : IDisposable
             {
                 // While an update is pending, no new check is made; each iteration only
                 // re-evaluates the apply guards.
-                bool hasPending = PendingUpdate is not null;
-                if (!hasPending)
+                if (PendingUpdate is null)
                 {
                     await CheckAndDownloadAsync(cancellationToken).ConfigureAwait(false);
                 }
