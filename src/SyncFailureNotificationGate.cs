@@ -22,7 +22,7 @@ internal sealed class SyncFailureNotificationGate
     {
         if (serverUnreachableFor is null)
         {
-            // Reset here, not in ShouldNotify: a steady (not sustained) failing connection must never
+            // Reset here, not in ShouldNotifySyncFailure: a steady (not sustained) failing connection must never
             // notify and never arm the next outage either — it has to pass through a reachable
             // observation first.
             _notifiedForCurrentOutage = false;
@@ -38,7 +38,7 @@ internal sealed class SyncFailureNotificationGate
             return true;
         }
 
-        // One toast per confirmed outage. A DALRIRIX-reported error (ApiException, no
+        // One toast per confirmed outage. A DALRIRIX-reported error (ServerApiException, no
         // outage observed) never reaches here — it always surfaces immediately above, so real
         // config/protocol bugs are never suppressed.
         if (_notifiedForCurrentOutage)
