@@ -164,14 +164,14 @@ internal sealed partial class AgentWorker : IDisposable
     {
         while (!cancellationToken.IsCancellationRequested)
         {
-            using var stream = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _eventStreamReopen.Token);
+            using var streamCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _eventStreamReopen.Token);
             try
             {
                 if (_config.ServerEventsEnabled && IsPaired && _instanceMismatch is null)
                 {
                     try
                     {
-                        await _serverClient.ListenServerEventsAsync(_ => SignalScan(), stream.Token).ConfigureAwait(false);
+                        await _serverClient.ListenServerEventsAsync(_ => SignalScan(), streamCancellation.Token).ConfigureAwait(false);
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
@@ -179,7 +179,7 @@ internal sealed partial class AgentWorker : IDisposable
                     }
                 }
 
-                await Task.Delay(EventReconnectDelay, stream.Token).ConfigureAwait(false);
+                await Task.Delay(EventReconnectDelay, streamCancellation.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {

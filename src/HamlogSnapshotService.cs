@@ -53,10 +53,10 @@ internal sealed class HamlogSnapshotService
             }
 
             await Task.Delay(PollInterval, cancellationToken).ConfigureAwait(false);
-            var now = Observe(source);
-            if (now != observed)
+            var current = Observe(source);
+            if (current != observed)
             {
-                observed = now;
+                observed = current;
                 unchangedSince = DateTime.UtcNow;
             }
         }

@@ -34,15 +34,15 @@ internal static class UpdateSignatureVerifier
             throw UpdateTrustException.Violation($"{label}: ルート{root.Version}にロール {role} がない。");
         }
         // Counted by key id, so repeating one key's signature does not reach a higher threshold.
-        var validKeyIds = envelope.Signatures
+        var validKeyCount = envelope.Signatures
             .Where(signature => trustRole.KeyIds.Contains(signature.KeyId) && Verify(root, signature, signedBytes))
             .Select(signature => signature.KeyId)
             .Distinct(StringComparer.Ordinal)
             .Count();
-        if (validKeyIds < trustRole.Threshold)
+        if (validKeyCount < trustRole.Threshold)
         {
             throw UpdateTrustException.Violation(
-                $"{label}: ロール {role} の有効な署名が{validKeyIds}件で閾値{trustRole.Threshold}に届かない。");
+                $"{label}: ロール {role} の有効な署名が{validKeyCount}件で閾値{trustRole.Threshold}に届かない。");
         }
     }
 
