@@ -491,9 +491,9 @@ internal sealed class PairingForm : Form
                 AddedBinding.Normalize();
             }
 
-            var summary = lookupOnly ? "（参照専用）" : "";
+            var roleSuffix = lookupOnly ? "（参照専用）" : "";
             ShowResult(
-                (_addBindingMode ? "ログブックを追加しました" : "ペアリングが完了しました") + summary + $"。agentId: {Result.AgentId}",
+                (_addBindingMode ? "ログブックを追加しました" : "ペアリングが完了しました") + roleSuffix + $"。agentId: {Result.AgentId}",
                 isError: false);
             // OK is set only after Result, and in add mode AddedBinding, are filled in, so callers
             // can rely on them.

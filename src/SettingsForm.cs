@@ -1104,9 +1104,8 @@ internal sealed class SettingsForm : Form
         }
 
         // 初回ガイドの時だけ、Hamlog.hdbが空欄のまま保存する前に確認を挟む。
-        var hqslValue = _hamlogHdbPathTextBox.Text.Trim();
-        // The hqslValue variable holds the Hamlog.hdb path text.
-        if (_firstRunGuide && hqslValue.Length == 0)
+        var hdbValue = _hamlogHdbPathTextBox.Text.Trim();
+        if (_firstRunGuide && hdbValue.Length == 0)
         {
             FocusTabOf(_hamlogHdbPathTextBox);
             var guideResult = MessageBox.Show(
@@ -1122,7 +1121,7 @@ internal sealed class SettingsForm : Form
 
         // 存在しないパスはあくまで注意喚起に留める（入力中の一時的なパスを
         // 拒否すると、困るケースのほうが多い）。
-        if (hqslValue.Length > 0 && !File.Exists(hqslValue))
+        if (hdbValue.Length > 0 && !File.Exists(hdbValue))
         {
             FocusTabOf(_hamlogHdbPathTextBox);
             var result = MessageBox.Show(
