@@ -48,7 +48,7 @@ internal sealed class HamlogCopyDataClient
         new(7, 9),
         new(8, 3),
         new(9, 4),
-        new(10, 5),
+        new(CommandInputQsl, 5),
         new(11, 10),
         new(12, 11),
         new(13, 12),
@@ -502,14 +502,14 @@ internal sealed class HamlogCopyDataClient
         }
 
         var expected = InputFieldCommandMap.Select(field => expectedFields[field.PayloadIndex]).ToArray();
-        // Despite its name, this array holds field names in command order, so expected[i] and
-        // actual[i] line up with the i-th readback line.
-        var actual = InputFieldCommandMap.Select(field => PayloadFieldNames[field.PayloadIndex]).ToArray();
+        // Field names in command order, so expected[i] and fieldNames[i] line up with the i-th
+        // readback line.
+        var fieldNames = InputFieldCommandMap.Select(field => PayloadFieldNames[field.PayloadIndex]).ToArray();
         var mismatches = new List<HamlogReadbackMismatch>();
-        for (var i = 0; i < actual.Length; i++)
+        for (var i = 0; i < fieldNames.Length; i++)
         {
-            var expectedValue = NormalizeReadbackValue(expected[i], actual[i]);
-            var actualValue = i < actualFields.Length ? NormalizeReadbackValue(actualFields[i], actual[i]) : "";
+            var expectedValue = NormalizeReadbackValue(expected[i], fieldNames[i]);
+            var actualValue = i < actualFields.Length ? NormalizeReadbackValue(actualFields[i], fieldNames[i]) : "";
             if (string.Equals(expectedValue, actualValue, StringComparison.Ordinal))
             {
                 continue;
@@ -517,19 +517,19 @@ internal sealed class HamlogCopyDataClient
 
             // A QSL field that begins with the sent value and only carries
             // extra characters HAMLOG kept is not reported as a mismatch.
-            if (actual[i] == "qsl" && expectedValue.Length > 0 && actualValue.StartsWith(expectedValue, StringComparison.Ordinal))
+            if (fieldNames[i] == "qsl" && expectedValue.Length > 0 && actualValue.StartsWith(expectedValue, StringComparison.Ordinal))
             {
                 continue;
             }
 
             // An empty sent value that HAMLOG filled itself is not a write failure.
-            if (expectedValue.Length == 0 && HamlogAutoPopulatedFields.Contains(actual[i]))
+            if (expectedValue.Length == 0 && HamlogAutoPopulatedFields.Contains(fieldNames[i]))
             {
                 continue;
             }
 
             mismatches.Add(new HamlogReadbackMismatch(
-                actual[i],
+                fieldNames[i],
                 expectedValue,
                 actualValue));
         }
@@ -877,7 +877,7 @@ internal sealed class HamlogCopyDataClient
             if (callChanges)
             {
                 var edits = automation.ReadEditFields(modifyWindow);
-                if (edits.Count != ModifyFieldCount || !automation.SetEditText(edits[0], target[CommandOrderCall]))
+                if (edits.Count != ModifyFieldCount || !automation.SetEditText(edits[CommandOrderCall], target[CommandOrderCall]))
                 {
                     return FailAndClose(Fail("The call sign could not be set in the HAMLOG modify window. Nothing was saved."));
                 }
@@ -1099,22 +1099,22 @@ internal sealed class HamlogCopyDataClient
     {
         // raw is taken before normalization, so an explicit J/U the job gave survives even when
         // the call sign would choose the other letter.
-        var raw = (fields[2] ?? "").Trim();
+        var raw = (fields[PayloadIndexTime] ?? "").Trim();
         var normalized = NormalizeFieldsForHamlog(fields).ToList();
 
         var suffix = ExplicitTimeSuffix(raw);
-        var original = fields[2];
-        if (suffix.Length > 0 && original.Length > 0 && !original.EndsWith(suffix, StringComparison.Ordinal))
+        var normalizedTime = fields[PayloadIndexTime];
+        if (suffix.Length > 0 && normalizedTime.Length > 0 && !normalizedTime.EndsWith(suffix, StringComparison.Ordinal))
         {
             // normalized time ends with the letter derived from the call sign; here it is swapped
             // for the explicit one. For example, "1458U" for a Japanese call becomes "14:58J",
             // then "14:58U".
-            fields[2] = original[..^1] + suffix;
+            fields[PayloadIndexTime] = normalizedTime[..^1] + suffix;
         }
 
         // Only a time left exactly as given is removed from the report; any reformatting is still
         // listed.
-        if (string.Equals(fields[2], raw, StringComparison.Ordinal))
+        if (string.Equals(fields[PayloadIndexTime], raw, StringComparison.Ordinal))
         {
             // The time ended up as given, so it is not reported as normalized.
             normalized.Remove("time");
@@ -1268,7 +1268,7 @@ internal sealed class HamlogCopyDataClient
             return HamlogWriteResult.Failed($"HAMLOG modify job has an invalid date '{date}'. HAMLOG saves the modify window without validation, so invalid values are rejected before writing.");
         }
 
-        var time = payloadOrder[2].Trim();
+        var time = payloadOrder[PayloadIndexTime].Trim();
         // The pattern requires HH:MM from 00:00 to 23:59 with an optional upper-case J or U, so a
         // bare "1458" is rejected.
         if (!ModifyTimeRegex.IsMatch(time))
@@ -1404,8 +1404,8 @@ internal sealed class HamlogCopyDataClient
         // uses once TryReadInputFields drops its leading empty line: 7 is the code, 9 the QSL
         // field (not part of the userlist), 10 to 13 name, QTH and both remarks.
         var result = new HamlogUserlistLookupResult(
-            Callsign: NormalizeReadbackValue(GetField(fields, PayloadIndexCall), "call").ToUpperInvariant(),
-            Code: GetField(fields, 7).Trim(),
+            Callsign: NormalizeReadbackValue(GetField(fields, CommandOrderCall), "call").ToUpperInvariant(),
+            Code: GetField(fields, CommandOrderCode).Trim(),
             Grid: GetField(fields, 8).Trim().ToUpperInvariant(),
             Name: GetField(fields, 10).Trim(),
             Qth: GetField(fields, 11).Trim(),
@@ -1512,7 +1512,7 @@ internal sealed class HamlogCopyDataClient
 
     private static bool HasUserlistCompletionFields(IReadOnlyList<string> fields)
     {
-        return !string.IsNullOrWhiteSpace(GetField(fields, 7))
+        return !string.IsNullOrWhiteSpace(GetField(fields, CommandOrderCode))
             || !string.IsNullOrWhiteSpace(GetField(fields, 8))
             || !string.IsNullOrWhiteSpace(GetField(fields, 10))
             || !string.IsNullOrWhiteSpace(GetField(fields, 11))
@@ -1664,7 +1664,7 @@ internal sealed class HamlogCopyDataClient
         }
 
         // The fields after the record number, in command order.
-        var actual = lines.Skip(1).Take(14).ToArray();
+        var actual = lines.Skip(1).Take(ModifyFieldCount).ToArray();
         var mismatches = new List<string>();
         foreach (var (fieldIndex, fieldName) in PersistentRecordIdentityFields)
         {
@@ -1870,10 +1870,10 @@ internal sealed class HamlogCopyDataClient
             return (time ?? "").Trim();
         }
 
-        var utcFlag = IsJapanCallsign(callsign) ? "J" : "U";
+        var zoneLetter = IsJapanCallsign(callsign) ? "J" : "U";
         // "1458" for a non-Japanese call becomes "14:58U". An input already ending in J or U gets
         // the derived letter, since only the digits are kept.
-        return hhmm[..2] + ":" + hhmm[2..] + utcFlag;
+        return hhmm[..2] + ":" + hhmm[2..] + zoneLetter;
     }
 
     private static bool IsJapanCallsign(string callsign) =>
