@@ -16,7 +16,7 @@ internal sealed class NativeHamlogModifyWindowAutomation : IHamlogModifyWindowAu
     private const uint WmClose = 0x0010;
     private const uint BmClick = 0x00F5;
     private const uint SmtoAbortIfHung = 0x0002;
-    private const uint GetTextTimeoutMs = 1000;
+    private const uint MessageTimeoutMs = 1000;
 
     [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "SendMessageTimeoutW")]
     private static extern IntPtr SendMessageTimeoutText(IntPtr hWnd, uint msg, IntPtr wParam, StringBuilder lParam, uint flags, uint timeout, out IntPtr result);
@@ -97,7 +97,7 @@ internal sealed class NativeHamlogModifyWindowAutomation : IHamlogModifyWindowAu
     public bool SetEditText(HamlogEditField field, string text)
     {
         var result = SendMessageTimeoutSetText(
-            field.Hwnd, WmSetText, IntPtr.Zero, text, SmtoAbortIfHung, GetTextTimeoutMs, out var reply);
+            field.Hwnd, WmSetText, IntPtr.Zero, text, SmtoAbortIfHung, MessageTimeoutMs, out var reply);
         // WM_SETTEXT returns nonzero on success, so both the send result and the reply must be
         // nonzero.
         return result != IntPtr.Zero && reply != IntPtr.Zero;
@@ -209,7 +209,7 @@ internal sealed class NativeHamlogModifyWindowAutomation : IHamlogModifyWindowAu
         var buffer = new StringBuilder(1024);
         // wParam carries the buffer size in characters; a failed or timed-out call returns an
         // empty string, never a partial read.
-        var result = SendMessageTimeoutText(hwnd, WmGetText, new IntPtr(buffer.Capacity), buffer, SmtoAbortIfHung, GetTextTimeoutMs, out _);
+        var result = SendMessageTimeoutText(hwnd, WmGetText, new IntPtr(buffer.Capacity), buffer, SmtoAbortIfHung, MessageTimeoutMs, out _);
         return result != IntPtr.Zero ? buffer.ToString() : "";
     }
 }
