@@ -1,7 +1,7 @@
 namespace DalriRix.Agent;
 
 /// <summary>
-/// HaMLOGの記録 1 件に対する修正要求（記録番号と修正前・修正後の値）。
+/// HAMLOGの記録 1 件に対する修正要求（記録番号と修正前・修正後の値）。
 /// </summary>
 internal sealed record HamlogModifyRequest(
     int RecordNumber,
