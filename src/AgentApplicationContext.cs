@@ -16,7 +16,7 @@ internal sealed class AgentApplicationContext : ApplicationContext
     // サーバクライアント・同期ループ・UDP待受を持つ。
     private readonly List<RunningBinding> _runningBindings = new();
 
-    // hamlog.exe 個別IPCの排他（全ログブック共通）。
+    // Hamlogw.exe 個別IPCの排他（全ログブック共通）。
     private readonly SemaphoreSlim _hamlogMessageLock = new(1, 1);
 
     // ログブック別の最新同期状態（トレイまとめ表示用）。
@@ -66,7 +66,7 @@ internal sealed class AgentApplicationContext : ApplicationContext
             _logger,
             probeResponsiveAsync: async ct =>
             {
-                // ペアリングの閲覧案内が hamlog.exe の取り合いに割り込まないよう、直列化してから照会する。
+                // ペアリングの閲覧案内が Hamlogw.exe の取り合いに割り込まないよう、直列化してから照会する。
                 await _hamlogMessageLock.WaitAsync(ct).ConfigureAwait(false);
                 try { return _copyDataClient.IsHamlogResponsive(); }
                 finally { _hamlogMessageLock.Release(); }
@@ -814,7 +814,7 @@ internal sealed class AgentApplicationContext : ApplicationContext
         _config.ServerInstanceId = form.Result.ServerInstanceId;
         _config.PrimaryBinding.Role = form.Result.Role;
         _config.PrimaryBinding.Normalize();
-        // 参照専用としてペアリングした端末は、選択された hamlog.exe を主パスに採用する。
+        // 参照専用としてペアリングした端末は、選択された Hamlogw.exe を主パスに採用する。
         if (form.LookupOnlyRequested && !string.IsNullOrWhiteSpace(form.HamlogExecutablePath))
         {
             _config.HamlogExecutablePath = form.HamlogExecutablePath;
@@ -860,7 +860,7 @@ internal sealed class AgentApplicationContext : ApplicationContext
         {
             _config.ServerInstanceId = form.Result.ServerInstanceId;
         }
-        // 参照専用のログブックを追加したとき、主パスが未設定なら選んだ hamlog.exe を主パスに採用する。
+        // 参照専用のログブックを追加したとき、主パスが未設定なら選んだ Hamlogw.exe を主パスに採用する。
         if (form.AddedBinding.IsLookupOnly
             && string.IsNullOrWhiteSpace(_config.HamlogExecutablePath)
             && !string.IsNullOrWhiteSpace(form.HamlogExecutablePath))
