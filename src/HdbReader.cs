@@ -75,8 +75,7 @@ internal sealed class HdbReader
     public IReadOnlyDictionary<string, int> ReadFieldByteLengths(string path)
     {
         // Other processes may keep the file open for writing while the schema is read.
-        const FileShare ReadOnlyFormatDiscovery = FileShare.ReadWrite | FileShare.Delete;
-        var header = ReadHeader(path, ReadOnlyFormatDiscovery);
+        var header = ReadHeader(path, FileShare.ReadWrite | FileShare.Delete);
         var lengthsByField = header.Fields.ToDictionary(
             static field => field.Name.ToUpperInvariant(),
             static field => field.Length,
@@ -168,7 +167,7 @@ internal sealed class HdbReader
         var baseCall = DecodeText(raw["CALLS"]);
         var affix = DecodeText(raw["IGN"]);
         var callsign = ComposeCall(baseCall, affix, flag);
-        var (time, uncertainTime) = DecodeHamlogTime(raw["TIME"]);
+        var (time, timeIsUtc) = DecodeHamlogTime(raw["TIME"]);
         var date = DecodeHamlogDate(raw["DATE"]);
         var freq = DecodeText(raw["FREQ"]);
         var mode = DecodeText(raw["MODE"]).ToUpperInvariant();
@@ -184,7 +183,7 @@ internal sealed class HdbReader
             callsign,
             date,
             time,
-            uncertainTime,
+            timeIsUtc,
             DecodeText(raw["CODE"]),
             DecodeText(raw["GL"]),
             DecodePositionalText(raw["QSL"]),
@@ -258,7 +257,7 @@ internal sealed class HdbReader
         return $"{year:0000}{value[2]:00}{value[3]:00}";
     }
 
-    private static (string Time, bool Uncertain) DecodeHamlogTime(byte[] value)
+    private static (string Time, bool IsUtc) DecodeHamlogTime(byte[] value)
     {
         if (value.Length != 2)
         {
@@ -266,15 +265,15 @@ internal sealed class HdbReader
         }
 
         var hour = value[0];
-        // The high bit of the minute byte marks an uncertain time and is cleared before range
-        // checks, so 0x9E reads as minute 30 with the flag set.
+        // The high bit of the minute byte marks a UTC time (HAMLOG's J/U letter) and is cleared
+        // before range checks, so 0x9E reads as minute 30 with the UTC flag set.
         var minute = value[1] & 0x7f;
-        var uncertain = (value[1] & 0x80) != 0;
+        var isUtc = (value[1] & 0x80) != 0;
         if (hour > 23 || minute > 59)
         {
-            return ("", uncertain);
+            return ("", isUtc);
         }
-        return ($"{hour:00}{minute:00}", uncertain);
+        return ($"{hour:00}{minute:00}", isUtc);
     }
 
     private static int DecodeFlag(byte[] value)
