@@ -98,7 +98,7 @@ internal static class HqslImageProvider
         long maxBytes = maxBytesLimit > 0 ? maxBytesLimit : long.MaxValue;
         // The reported status is the most recent failure reason. A later folder that merely lacks
         // the file does not overwrite an earlier "too-large".
-        string anyResult = "not-found";
+        string failureStatus = "not-found";
 
         foreach (string directory in CandidateDirectories(binding, primaryFolder))
         {
@@ -121,7 +121,7 @@ internal static class HqslImageProvider
 
             if (info.Length > maxBytes)
             {
-                anyResult = "too-large";
+                failureStatus = "too-large";
                 continue;
             }
 
@@ -130,7 +130,7 @@ internal static class HqslImageProvider
             if (utcNow() - info.LastWriteTimeUtc < settle)
             {
                 // Still being written; serving a partial jpg would upload a corrupt image.
-                anyResult = "unstable";
+                failureStatus = "unstable";
                 continue;
             }
 
@@ -143,7 +143,7 @@ internal static class HqslImageProvider
                 // opened stream, not just on metadata.
                 if (stream.Length > maxBytes)
                 {
-                    anyResult = "too-large";
+                    failureStatus = "too-large";
                     continue;
                 }
 
@@ -157,7 +157,7 @@ internal static class HqslImageProvider
                 // The file was replaced, moved or truncated between the stability gate and the read;
                 // the original may still be intact in another folder, so keep scanning the remaining
                 // candidates.
-                anyResult = "unstable";
+                failureStatus = "unstable";
                 continue;
             }
 
@@ -167,14 +167,14 @@ internal static class HqslImageProvider
             {
                 // The file was rewritten with different content in place. The original may still sit
                 // intact in another candidate folder, so keep scanning.
-                anyResult = "content-changed";
+                failureStatus = "content-changed";
                 continue;
             }
 
             return HqslImageResult.Found(data);
         }
 
-        return HqslImageResult.Failed(anyResult);
+        return HqslImageResult.Failed(failureStatus);
     }
 
     internal static bool IsSafeImageFileName(string name)
