@@ -28,8 +28,7 @@ static class AgentSigningKeyStore
 
         // ECDsaCng takes its own handle to the key, so the opened one is disposed here.
         using var key = CngKey.Open(keyName);
-        var ecdsaCng = new ECDsaCng(key);
-        return new AgentRequestSigner(ecdsaCng, ownsKey: true);
+        return new AgentRequestSigner(new ECDsaCng(key), ownsKey: true);
     }
 
     /// <summary>
@@ -54,8 +53,7 @@ static class AgentSigningKeyStore
         };
 
         using var key = CngKey.Create(CngAlgorithm.ECDsaP256, keyName, parameters);
-        var ecdsaCng = new ECDsaCng(key);
-        return new AgentRequestSigner(ecdsaCng, ownsKey: true);
+        return new AgentRequestSigner(new ECDsaCng(key), ownsKey: true);
     }
 
     /// <summary>
