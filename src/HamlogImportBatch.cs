@@ -37,12 +37,10 @@ internal sealed record HamlogDatabaseProbe(
     string FirstRecordFingerprint,
     string LastRecordFingerprint,
     IReadOnlyList<string> SampleRecordFingerprints,
-    // Logical field name → ".hdb" on-disk byte length, as declared by AH6's own TDATMODEL layout
-    // (issue #89 follow-up). Only ever contains fields where AH6 itself understated the width in a
-    // way the tool can both detect and drop before reading a value from it (currently just
-    // "AWARD": see HamlogRecord.TryRead's comment for why, and what determines which fields belong
-    // here). NOT part of Fingerprint/LayoutHash on purpose — both hardcode per-version column
-    // lists, so adding a field here doesn't require editing either hardcoded list.
+    // Logical field name → ".hdb" on-disk byte length, as HdbReader.ReadFieldByteLengths sums it
+    // from the file's field descriptors (issue #89 follow-up). NOT part of Fingerprint/LayoutHash
+    // on purpose — both hardcode per-version column lists, so adding a field here doesn't require
+    // editing either hardcoded list.
     IReadOnlyDictionary<string, int> FieldByteLengths)
 {
     public static HamlogDatabaseProbe From(

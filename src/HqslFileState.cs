@@ -1,9 +1,9 @@
 namespace DalriRix.Agent;
 
 /// <summary>
-/// Captures the identity of a .hqsl file at a point in time. We use
+/// Captures the identity of a file in an hQSL folder at a point in time. We use
 /// (FileSize, LastWriteUtcTicks) instead of a content hash because:
-///   - DM rewrites the entire file on Save As (mtime updates)
-///   - this avoids reading 5-50 MB of file content on every check
+///   - a rewritten file gets a new write time
+///   - this avoids reading every image's content on every check
 /// </summary>
 internal sealed record HqslFileState(long Size, long LastWriteUtcTicks);
